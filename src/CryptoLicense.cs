@@ -14,6 +14,8 @@ namespace NorleRio
         // 服务器地址
         private static string GetServerBaseUrl()
         {
+            string configured = Environment.GetEnvironmentVariable("NORLERIO_API_URL");
+            if (!string.IsNullOrEmpty(configured)) return configured;
             return "http://" + "203.0." + "113" + ".9" + "/trainer-api";
         }
 
@@ -420,5 +422,21 @@ namespace NorleRio
         public bool HasUpdate { get; set; }
         public UpdateManifest Manifest { get; set; }
         public string Error { get; set; }
+    }
+
+    public class LicenseInfo
+    {
+        public string Code { get; set; }
+        public string Hwid { get; set; }
+        public string Tier { get; set; }
+        public string ExpiresAt { get; set; }
+        public string ActivatedAt { get; set; }
+    }
+
+    public class AuthSession
+    {
+        public string Username { get; set; }
+        public string Nickname { get; set; }
+        public bool NicknameLocked { get; set; }
     }
 }

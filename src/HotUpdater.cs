@@ -22,6 +22,8 @@ namespace NorleRio
 
         private static string[] GetManifestUrls()
         {
+            string configured = Environment.GetEnvironmentVariable("NORLERIO_UPDATE_URL");
+            if (!string.IsNullOrEmpty(configured)) return new[] { configured };
             return new[]
             {
                 "https://updates.example/downloads/version.json",
