@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using NorleRio;
 using Xunit;
 
@@ -13,11 +11,7 @@ namespace NorleRio.Tests
     {
         public OfflineTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Environment.SetEnvironmentVariable("NORLERIO_API_URL", "http://127.0.0.1:" + port + "/trainer-api");
+            Environment.SetEnvironmentVariable("NORLERIO_API_URL", "http://127.0.0.1:" + ServerFixture.FreePort() + "/trainer-api");
             CryptoLicense.ClearLocalLicense();
         }
 
