@@ -20,7 +20,7 @@ namespace NorleRio.Tests
             CryptoLicense.ClearLocalLicense();
         }
 
-        private static LicenseInfo SavedLicense(string hwid)
+        internal static LicenseInfo SavedLicense(string hwid)
         {
             var lic = new LicenseInfo { Code = "TEST-CODE", Hwid = hwid, Tier = "VIP", ExpiresAt = "PERMANENT", ActivatedAt = "2026-01-01T00:00:00Z" };
             CryptoLicense.SaveLocalLicense(lic);

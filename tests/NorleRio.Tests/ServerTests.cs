@@ -63,12 +63,11 @@ namespace NorleRio.Tests
             return "u" + Guid.NewGuid().ToString("N").Substring(0, 12);
         }
 
-        private static AuthSession Register(string username)
+        private static void Register(string username)
         {
             AuthSession session;
             string error;
             Assert.True(CryptoLicense.Register(username, "secret123", out session, out error), error);
-            return session;
         }
 
         [Fact]
@@ -130,8 +129,7 @@ namespace NorleRio.Tests
         [Fact]
         public void RefusedVerificationClearsTheSavedLicense()
         {
-            var lic = new LicenseInfo { Code = "TEST-CODE", Hwid = CryptoLicense.GetMachineHwid(), Tier = "VIP", ExpiresAt = "PERMANENT" };
-            CryptoLicense.SaveLocalLicense(lic);
+            var lic = OfflineTests.SavedLicense(CryptoLicense.GetMachineHwid());
             string message;
             Assert.False(CryptoLicense.VerifyOnline(lic, out message));
             Assert.Equal("授权无效", message);
