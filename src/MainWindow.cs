@@ -15,7 +15,7 @@ namespace NorleRio
 
         public MainWindow(string nickname)
         {
-            Title = "肆玩修改器";
+            Title = "NorleRio";
             Width = 1000; Height = 700;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             Background = new SolidColorBrush(DarkTheme.BgRoot);

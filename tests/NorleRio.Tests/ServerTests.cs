@@ -145,9 +145,9 @@ namespace NorleRio.Tests
             string error;
             Assert.True(CryptoLicense.SetNickname(name, "铁血元帅_2024", out updated, out error), error);
 
-            CryptoLicense.SendUrgeAsync("Red Alert 3");
+            CryptoLicense.SendUrgeAsync("Test Game 1");
             var urge = _fixture.Server.UrgeRequests[_fixture.Server.UrgeRequests.Count - 1];
-            Assert.Equal("Red Alert 3", urge["game"]);
+            Assert.Equal("Test Game 1", urge["game"]);
             Assert.Equal("铁血元帅_2024", urge["username"]);
             Assert.Equal("催更", urge["kind"]);
         }
