@@ -131,7 +131,7 @@ namespace NorleRio
                 Margin = new Thickness(0, 0, 0, 10)
             };
             // Only the password box submits on Enter. The username box has no such handler.
-            _passBox.KeyDown += (s, e) => { if (e.Key == Key.Return) OnAuthSubmit(); };
+            _passBox.KeyDown += (s, e) => { if (e.Key == Key.Return && _submitBtn.IsEnabled) OnAuthSubmit(); };
             _authPanel.Children.Add(_passBox);
 
             _errorText = new TextBlock
