@@ -27,7 +27,7 @@ namespace NorleRio
             return new[]
             {
                 "https://updates.example/downloads/version.json",
-                "http://203.0.113.10/downloads/version.json",
+                "https://203.0.113.10/downloads/version.json",
             };
         }
 
