@@ -87,7 +87,7 @@ namespace NorleRio
         {
             return Task.Run(() =>
             {
-                if (manifest == null || string.IsNullOrWhiteSpace(manifest.downloadUrl))
+                if (manifest == null || string.IsNullOrWhiteSpace(manifest.downloadUrl) || string.IsNullOrWhiteSpace(manifest.sha256))
                     return "无效的更新清单";
 
                 EnsureTls();
