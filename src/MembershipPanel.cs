@@ -49,7 +49,7 @@ namespace NorleRio
             {
                 // Alpha 35 of 255 makes the fill a faint tint of the emerald border colour. The
                 // orange branch below uses the same alpha.
-                _statusBadgeBorder.Background = new SolidColorBrush(Color.FromArgb((byte)35, (byte)16, (byte)185, (byte)129));
+                _statusBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(35, DarkTheme.AccentEmerald.R, DarkTheme.AccentEmerald.G, DarkTheme.AccentEmerald.B));
                 _statusBadgeBorder.BorderBrush = new SolidColorBrush(DarkTheme.AccentEmerald);
                 // A licence with no Tier still shows a badge, falling back to "VIP".
                 _statusBadgeText.Text = "● 已激活 · " + (li.Tier ?? "VIP");
@@ -62,7 +62,7 @@ namespace NorleRio
             }
             else
             {
-                _statusBadgeBorder.Background = new SolidColorBrush(Color.FromArgb((byte)35, (byte)255, (byte)107, (byte)0));
+                _statusBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(35, BrandOrange.R, BrandOrange.G, BrandOrange.B));
                 _statusBadgeBorder.BorderBrush = new SolidColorBrush(BrandOrange);
                 _statusBadgeText.Text = "○ 未激活";
                 _statusBadgeText.Foreground = new SolidColorBrush(BrandOrange);
@@ -94,7 +94,7 @@ namespace NorleRio
             var backBorder = new Border
             {
                 Width = 26, Height = 26, CornerRadius = new CornerRadius(13),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)140, BrandLime.R, BrandLime.G, BrandLime.B)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(140, BrandLime.R, BrandLime.G, BrandLime.B)),
                 BorderThickness = new Thickness(1),
                 Margin = new Thickness(0, 0, 10, 0),
                 Child = new TextBlock { Text = "‹", FontSize = 15, Foreground = new SolidColorBrush(BrandLime), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, -2, 0, 0) }
@@ -385,7 +385,7 @@ namespace NorleRio
             titleRow.Children.Add(new TextBlock { Text = title, FontSize = 14.5, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(DarkTheme.TextPrimary), VerticalAlignment = VerticalAlignment.Center });
             var badgeBorder = new Border
             {
-                Background = new SolidColorBrush(highlight ? BrandLime : Color.FromArgb((byte)40, BrandOrange.R, BrandOrange.G, BrandOrange.B)),
+                Background = new SolidColorBrush(highlight ? BrandLime : Color.FromArgb(40, BrandOrange.R, BrandOrange.G, BrandOrange.B)),
                 CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(8, 2, 8, 2),
                 HorizontalAlignment = HorizontalAlignment.Right,
