@@ -72,7 +72,7 @@ namespace NorleRio
             var border = new Border
             {
                 Background = new SolidColorBrush(Color.FromRgb(12, 16, 26)),
-                BorderBrush = new SolidColorBrush(Color.FromRgb(42, 52, 76)),
+                BorderBrush = new SolidColorBrush(DarkTheme.BorderSubtle),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(14),
                 Padding = new Thickness(28, 22, 28, 24)
@@ -137,7 +137,7 @@ namespace NorleRio
             _errorText = new TextBlock
             {
                 Text = "", FontSize = 12,
-                Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113)),
+                Foreground = new SolidColorBrush(DarkTheme.AccentDanger),
                 Margin = new Thickness(0, 0, 0, 12), TextWrapping = TextWrapping.Wrap
             };
             _authPanel.Children.Add(_errorText);
@@ -204,7 +204,7 @@ namespace NorleRio
             _nickErr = new TextBlock
             {
                 Text = "", FontSize = 12,
-                Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113)),
+                Foreground = new SolidColorBrush(DarkTheme.AccentDanger),
                 Margin = new Thickness(0, 0, 0, 12)
             };
             _nickPanel.Children.Add(_nickErr);

@@ -273,7 +273,7 @@ namespace NorleRio
                     if (!string.IsNullOrEmpty(updateDetail))
                     {
                         updateStatus.Text = updateDetail;
-                        updateStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 113, 113));
+                        updateStatus.Foreground = new SolidColorBrush(DarkTheme.AccentDanger);
                         checkUpdateBtn.IsEnabled = true;
                         checkUpdateBtn.Content = "重试更新";
                     }
@@ -294,7 +294,7 @@ namespace NorleRio
                 if (!result.Success)
                 {
                     updateStatus.Text = "检查失败";
-                    updateStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 113, 113));
+                    updateStatus.Foreground = new SolidColorBrush(DarkTheme.AccentDanger);
                 }
                 else if (result.HasUpdate)
                 {
@@ -346,7 +346,7 @@ namespace NorleRio
                 Padding = new System.Windows.Thickness(14, 5, 14, 5),
                 FontSize = 12,
                 FontWeight = System.Windows.FontWeights.SemiBold,
-                Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 113, 113)),
+                Foreground = new SolidColorBrush(DarkTheme.AccentDanger),
                 Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 248, 113, 113)),
                 BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(90, 248, 113, 113)),
                 BorderThickness = new System.Windows.Thickness(1),
