@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -456,7 +457,7 @@ namespace NorleRio
 
             // The activation call runs off the UI thread so the window stays responsive. Its two
             // out values and the success flag return together as a tuple.
-            var res = await System.Threading.Tasks.Task.Run(() =>
+            var res = await Task.Run(() =>
             {
                 LicenseInfo li;
                 string msg;

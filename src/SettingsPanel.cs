@@ -1,10 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Security.Principal;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using NorleRio;
 
 namespace NorleRio
 {
@@ -38,54 +38,54 @@ namespace NorleRio
             // The glow runs from a dark blue at the centre to DarkTheme.BgRoot at the edge. Its
             // centre sits 30% down the panel, so the brightest area is behind the header and
             // profile card.
-            var gradient = new System.Windows.Media.RadialGradientBrush(
-                System.Windows.Media.Color.FromRgb(11, 19, 42), DarkTheme.BgRoot)
+            var gradient = new RadialGradientBrush(
+                Color.FromRgb(11, 19, 42), DarkTheme.BgRoot)
             {
-                GradientOrigin = new System.Windows.Point(0.5, 0.3),
-                Center = new System.Windows.Point(0.5, 0.3),
+                GradientOrigin = new Point(0.5, 0.3),
+                Center = new Point(0.5, 0.3),
                 RadiusX = 0.8, RadiusY = 0.8
             };
 
             var scroll = new ScrollViewer
             {
-                VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 Background = gradient,
-                Padding = new System.Windows.Thickness(24, 16, 24, 24)
+                Padding = new Thickness(24, 16, 24, 24)
             };
 
             var root = new StackPanel
             {
                 MaxWidth = 640,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+                HorizontalAlignment = HorizontalAlignment.Center
             };
 
             // ─── 返回按钮 + 标题 ───
             var backButton = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
-                Margin = new System.Windows.Thickness(0, 0, 0, 22),
-                Cursor = System.Windows.Input.Cursors.Hand
+                Orientation = Orientation.Horizontal,
+                Margin = new Thickness(0, 0, 0, 22),
+                Cursor = Cursors.Hand
             };
             var backCircle = new Border
             {
-                Width = 26, Height = 26, CornerRadius = new System.Windows.CornerRadius(13),
-                BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(120, 250, 204, 21)),
-                BorderThickness = new System.Windows.Thickness(1),
-                Margin = new System.Windows.Thickness(0, 0, 10, 0),
+                Width = 26, Height = 26, CornerRadius = new CornerRadius(13),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(120, 250, 204, 21)),
+                BorderThickness = new Thickness(1),
+                Margin = new Thickness(0, 0, 10, 0),
                 Child = new TextBlock
                 {
                     Text = "‹", FontSize = 15, Foreground = new SolidColorBrush(DarkTheme.BrandGold),
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    Margin = new System.Windows.Thickness(0, -2, 0, 0)
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Margin = new Thickness(0, -2, 0, 0)
                 }
             };
             backButton.Children.Add(backCircle);
             backButton.Children.Add(new TextBlock
             {
-                Text = "设置与个人账号", FontSize = 15, FontWeight = System.Windows.FontWeights.SemiBold,
+                Text = "设置与个人账号", FontSize = 15, FontWeight = FontWeights.SemiBold,
                 Foreground = new SolidColorBrush(DarkTheme.TextPrimary),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             });
             // BackRequested is raised only when a handler is attached. Without one, the click is
             // ignored.
@@ -93,65 +93,65 @@ namespace NorleRio
             root.Children.Add(backButton);
 
             // ─── 用户资料卡 ───
-            var profileCard = new Grid { Margin = new System.Windows.Thickness(0, 0, 0, 24), Width = 460, Height = 128 };
+            var profileCard = new Grid { Margin = new Thickness(0, 0, 0, 24), Width = 460, Height = 128 };
             // This backing plate is added first so that profileInfo draws over it. Its margin (26,
             // 18, -10, -10) pushes it 10 px past the card's right and bottom edges, so it shows as
             // an offset layer behind the card.
             profileCard.Children.Add(new Border
             {
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 226, 238)),
-                CornerRadius = new System.Windows.CornerRadius(12),
-                Margin = new System.Windows.Thickness(26, 18, -10, -10)
+                Background = new SolidColorBrush(Color.FromRgb(220, 226, 238)),
+                CornerRadius = new CornerRadius(12),
+                Margin = new Thickness(26, 18, -10, -10)
             });
             var profileInfo = new Border
             {
-                CornerRadius = new System.Windows.CornerRadius(12),
-                Padding = new System.Windows.Thickness(22, 16, 22, 16),
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(22, 16, 22, 16),
                 Background = new LinearGradientBrush(
-                    System.Windows.Media.Color.FromRgb(64, 72, 236),
-                    System.Windows.Media.Color.FromRgb(94, 62, 224), 25)
+                    Color.FromRgb(64, 72, 236),
+                    Color.FromRgb(94, 62, 224), 25)
             };
             var profileStack = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                Orientation = Orientation.Horizontal,
+                VerticalAlignment = VerticalAlignment.Center
             };
             var avatar = new Border
             {
-                Width = 62, Height = 62, CornerRadius = new System.Windows.CornerRadius(31),
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(18, 22, 34)),
+                Width = 62, Height = 62, CornerRadius = new CornerRadius(31),
+                Background = new SolidColorBrush(Color.FromRgb(18, 22, 34)),
                 BorderBrush = new SolidColorBrush(DarkTheme.BrandGold),
-                BorderThickness = new System.Windows.Thickness(2),
-                Margin = new System.Windows.Thickness(0, 0, 18, 0),
+                BorderThickness = new Thickness(2),
+                Margin = new Thickness(0, 0, 18, 0),
                 Child = new TextBlock
                 {
                     Text = "\u26A1", FontSize = 26, Foreground = new SolidColorBrush(DarkTheme.BrandGold),
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
                 }
             };
             profileStack.Children.Add(avatar);
-            var nameStack = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var nameStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             _cardNickname = new TextBlock
             {
-                Text = initialNickname, FontSize = 22, FontWeight = System.Windows.FontWeights.Bold,
-                Foreground = new SolidColorBrush(System.Windows.Media.Colors.White)
+                Text = initialNickname, FontSize = 22, FontWeight = FontWeights.Bold,
+                Foreground = new SolidColorBrush(Colors.White)
             };
             nameStack.Children.Add(_cardNickname);
             var idBadge = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
-                Margin = new System.Windows.Thickness(0, 4, 0, 0)
+                Orientation = Orientation.Horizontal,
+                Margin = new Thickness(0, 4, 0, 0)
             };
             idBadge.Children.Add(new Border
             {
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 20, 32)),
-                CornerRadius = new System.Windows.CornerRadius(8),
-                Padding = new System.Windows.Thickness(8, 2, 8, 2),
-                Margin = new System.Windows.Thickness(0, 0, 8, 0),
+                Background = new SolidColorBrush(Color.FromRgb(15, 20, 32)),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(8, 2, 8, 2),
+                Margin = new Thickness(0, 0, 8, 0),
                 Child = new TextBlock
                 {
-                    Text = "本地离线版 · 永久", FontSize = 10.5, FontWeight = System.Windows.FontWeights.SemiBold,
+                    Text = "本地离线版 · 永久", FontSize = 10.5, FontWeight = FontWeights.SemiBold,
                     Foreground = new SolidColorBrush(DarkTheme.BrandGold)
                 }
             });
@@ -159,9 +159,9 @@ namespace NorleRio
             // shows "ID: ELLETIX-DESKTOP-01", and two machines with the same name show the same ID.
             idBadge.Children.Add(new TextBlock
             {
-                Text = "ID: ELLETIX-" + System.Environment.MachineName, FontSize = 11,
-                Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 230, 235, 255)),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                Text = "ID: ELLETIX-" + Environment.MachineName, FontSize = 11,
+                Foreground = new SolidColorBrush(Color.FromArgb(200, 230, 235, 255)),
+                VerticalAlignment = VerticalAlignment.Center
             });
             nameStack.Children.Add(idBadge);
             profileStack.Children.Add(nameStack);
@@ -174,33 +174,33 @@ namespace NorleRio
                 Text = initialNickname + "  (已锁定 · 不可修改)",
                 FontSize = 12,
                 Foreground = new SolidColorBrush(DarkTheme.TextPrimary),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             };
             root.Children.Add(CreateSettingRow("个人昵称", _nickValueText));
 
             // Admin status is read once, when the panel is built. The label and button do not
             // refresh while the panel lives.
             bool isAdmin = IsRunAsAdmin();
-            var privilegePanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var privilegePanel = new StackPanel { Orientation = Orientation.Horizontal };
             privilegePanel.Children.Add(new TextBlock
             {
                 Text = isAdmin ? "已获取管理员权限" : "当前为标准权限",
                 FontSize = 12,
                 Foreground = new SolidColorBrush(isAdmin ? DarkTheme.AccentEmerald : DarkTheme.TextMuted),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Margin = new System.Windows.Thickness(0, 0, 10, 0)
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 10, 0)
             });
             if (!isAdmin)
             {
                 var adminBtn = new Button
                 {
                     Content = "立即提权",
-                    Padding = new System.Windows.Thickness(10, 3, 10, 3),
+                    Padding = new Thickness(10, 3, 10, 3),
                     FontSize = 11.5,
                     Background = new SolidColorBrush(DarkTheme.BrandGold),
-                    Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(12, 14, 20)),
-                    BorderThickness = new System.Windows.Thickness(0),
-                    Cursor = System.Windows.Input.Cursors.Hand
+                    Foreground = new SolidColorBrush(Color.FromRgb(12, 14, 20)),
+                    BorderThickness = new Thickness(0),
+                    Cursor = Cursors.Hand
                 };
                 adminBtn.Click += delegate { RestartAsAdmin(); };
                 privilegePanel.Children.Add(adminBtn);
@@ -219,33 +219,33 @@ namespace NorleRio
                 Foreground = new SolidColorBrush(DarkTheme.AccentCyan)
             }));
 
-            var versionPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var versionPanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             var versionText = new TextBlock
             {
                 Text = "v1.3.1 (x64)",
                 FontSize = 12,
                 Foreground = new SolidColorBrush(DarkTheme.TextPrimary),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Margin = new System.Windows.Thickness(0, 0, 10, 0)
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 10, 0)
             };
             var updateStatus = new TextBlock
             {
                 Text = "",
                 FontSize = 11.5,
                 Foreground = new SolidColorBrush(DarkTheme.TextMuted),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Margin = new System.Windows.Thickness(0, 0, 10, 0)
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 10, 0)
             };
             var checkUpdateBtn = new Button
             {
                 Content = "检查更新",
-                Padding = new System.Windows.Thickness(10, 3, 10, 3),
+                Padding = new Thickness(10, 3, 10, 3),
                 FontSize = 11.5,
                 Background = new SolidColorBrush(DarkTheme.BgInput), // 未发现新版本：深色描边
                 Foreground = new SolidColorBrush(DarkTheme.BrandGold),
                 BorderBrush = new SolidColorBrush(DarkTheme.BorderSubtle),
-                BorderThickness = new System.Windows.Thickness(1),
-                Cursor = System.Windows.Input.Cursors.Hand
+                BorderThickness = new Thickness(1),
+                Cursor = Cursors.Hand
             };
             // This is a local captured by the click closure, so each SettingsPanel instance keeps
             // its own pending manifest.
@@ -306,7 +306,7 @@ namespace NorleRio
                     checkUpdateBtn.Content = "立即热更新";
                     // 更醒目的配色：金底深字
                     checkUpdateBtn.Background = new SolidColorBrush(DarkTheme.BrandGold);
-                    checkUpdateBtn.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(12, 14, 20));
+                    checkUpdateBtn.Foreground = new SolidColorBrush(Color.FromRgb(12, 14, 20));
                     HotUpdater.ShowUpdateDialog(Window.GetWindow(this), result.Manifest);
                 }
                 else
@@ -324,18 +324,18 @@ namespace NorleRio
             var setupBtn = new Button
             {
                 Content = "打开程序目录",
-                Padding = new System.Windows.Thickness(12, 4, 12, 4),
+                Padding = new Thickness(12, 4, 12, 4),
                 FontSize = 11.5,
                 Foreground = new SolidColorBrush(DarkTheme.BrandGold),
                 Background = new SolidColorBrush(DarkTheme.BgInput),
                 BorderBrush = new SolidColorBrush(DarkTheme.BorderSubtle),
-                BorderThickness = new System.Windows.Thickness(1),
-                Cursor = System.Windows.Input.Cursors.Hand
+                BorderThickness = new Thickness(1),
+                Cursor = Cursors.Hand
             };
             setupBtn.Click += delegate {
                 // The program folder is AppDomain.CurrentDomain.BaseDirectory. Any failure to
                 // launch Explorer is swallowed, so the click simply does nothing.
-                try { System.Diagnostics.Process.Start("explorer.exe", AppDomain.CurrentDomain.BaseDirectory); }
+                try { Process.Start("explorer.exe", AppDomain.CurrentDomain.BaseDirectory); }
                 catch { }
             };
             root.Children.Add(CreateSettingRow("程序位置", setupBtn));
@@ -343,14 +343,14 @@ namespace NorleRio
             var logoutBtn = new Button
             {
                 Content = "退出当前账号",
-                Padding = new System.Windows.Thickness(14, 5, 14, 5),
+                Padding = new Thickness(14, 5, 14, 5),
                 FontSize = 12,
-                FontWeight = System.Windows.FontWeights.SemiBold,
+                FontWeight = FontWeights.SemiBold,
                 Foreground = new SolidColorBrush(DarkTheme.AccentDanger),
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 248, 113, 113)),
-                BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(90, 248, 113, 113)),
-                BorderThickness = new System.Windows.Thickness(1),
-                Cursor = System.Windows.Input.Cursors.Hand
+                Background = new SolidColorBrush(Color.FromArgb(40, 248, 113, 113)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(90, 248, 113, 113)),
+                BorderThickness = new Thickness(1),
+                Cursor = Cursors.Hand
             };
             // Logout is delegated to whoever subscribes to LogoutRequested. This panel clears no
             // state itself.
@@ -370,29 +370,29 @@ namespace NorleRio
         {
             var row = new Border
             {
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(13, 16, 24)),
-                BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(24, 30, 44)),
-                BorderThickness = new System.Windows.Thickness(1),
-                CornerRadius = new System.Windows.CornerRadius(8),
-                Padding = new System.Windows.Thickness(18, 12, 18, 12),
-                Margin = new System.Windows.Thickness(0, 0, 0, 8),
+                Background = new SolidColorBrush(Color.FromRgb(13, 16, 24)),
+                BorderBrush = new SolidColorBrush(Color.FromRgb(24, 30, 44)),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(18, 12, 18, 12),
+                Margin = new Thickness(0, 0, 0, 8),
                 Width = 540
             };
             var grid = new Grid();
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = System.Windows.GridLength.Auto });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             grid.Children.Add(new TextBlock
             {
                 Text = label,
                 FontSize = 13,
                 Foreground = new SolidColorBrush(DarkTheme.TextPrimary),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             });
 
             // rightContent must not already have a parent, since WPF allows only one parent per
             // element. Each call therefore needs a freshly created element.
-            System.Windows.Controls.Grid.SetColumn(rightContent, 1);
+            Grid.SetColumn(rightContent, 1);
             grid.Children.Add(rightContent);
             row.Child = grid;
             return row;
@@ -407,10 +407,10 @@ namespace NorleRio
             try
             {
                 // The using block disposes the WindowsIdentity, which holds an access token.
-                using (var identity = System.Security.Principal.WindowsIdentity.GetCurrent())
+                using (var identity = WindowsIdentity.GetCurrent())
                 {
-                    var principal = new System.Security.Principal.WindowsPrincipal(identity);
-                    return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+                    var principal = new WindowsPrincipal(identity);
+                    return principal.IsInRole(WindowsBuiltInRole.Administrator);
                 }
             }
             catch { return false; }
@@ -422,16 +422,16 @@ namespace NorleRio
             {
                 // The "runas" verb is honoured only through the shell, which is why
                 // UseShellExecute must be true.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                Process.Start(new ProcessStartInfo
                 {
-                    FileName = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName,
+                    FileName = Process.GetCurrentProcess().MainModule.FileName,
                     Verb = "runas",
                     UseShellExecute = true
                 });
                 // Shutdown runs only after Process.Start returns. If the UAC prompt is declined,
                 // Process.Start throws, the catch skips Shutdown, and the current unelevated
                 // instance keeps running.
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
             catch { }
         }
