@@ -200,9 +200,9 @@ namespace NorleRio
             // An implicit Border style in the button's resources rounds the Border inside the
             // default button template. It has an effect only while that template contains a
             // Border.
-            var btnTemplate = new Style(typeof(Border));
-            btnTemplate.Setters.Add(new Setter(Border.CornerRadiusProperty, new CornerRadius(16)));
-            _btnRedeem.Resources.Add(typeof(Border), btnTemplate);
+            var roundedBorderStyle = new Style(typeof(Border));
+            roundedBorderStyle.Setters.Add(new Setter(Border.CornerRadiusProperty, new CornerRadius(16)));
+            _btnRedeem.Resources.Add(typeof(Border), roundedBorderStyle);
             _btnRedeem.Click += OnRedeemClick;
 
             Grid.SetColumn(_btnRedeem, 4);

@@ -321,7 +321,7 @@ namespace NorleRio
             versionPanel.Children.Add(checkUpdateBtn);
             root.Children.Add(CreateSettingRow("当前版本", versionPanel));
 
-            var setupBtn = new Button
+            var openAppDirBtn = new Button
             {
                 Content = "打开程序目录",
                 Padding = new Thickness(12, 4, 12, 4),
@@ -332,13 +332,13 @@ namespace NorleRio
                 BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand
             };
-            setupBtn.Click += delegate {
+            openAppDirBtn.Click += delegate {
                 // The program folder is AppDomain.CurrentDomain.BaseDirectory. Any failure to
                 // launch Explorer is swallowed, so the click simply does nothing.
                 try { Process.Start("explorer.exe", AppDomain.CurrentDomain.BaseDirectory); }
                 catch { }
             };
-            root.Children.Add(CreateSettingRow("程序位置", setupBtn));
+            root.Children.Add(CreateSettingRow("程序位置", openAppDirBtn));
 
             var logoutBtn = new Button
             {
