@@ -103,15 +103,12 @@ namespace NorleRio
                     using (var wc = new WebClient())
                         wc.DownloadFile(manifest.downloadUrl, zipPath);
 
-                    if (!string.IsNullOrWhiteSpace(manifest.sha256))
+                    onStatus?.Invoke("正在校验安装包完整性...");
+                    var actual = ComputeSha256(zipPath);
+                    if (!string.Equals(actual, manifest.sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
-                        onStatus?.Invoke("正在校验安装包完整性...");
-                        var actual = ComputeSha256(zipPath);
-                        if (!string.Equals(actual, manifest.sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                        {
-                            try { File.Delete(zipPath); } catch { }
-                            return "更新包 SHA-256 校验失败，已取消更新";
-                        }
+                        try { File.Delete(zipPath); } catch { }
+                        return "更新包 SHA-256 校验失败，已取消更新";
                     }
 
                     onStatus?.Invoke("正在解压热更新文件...");
